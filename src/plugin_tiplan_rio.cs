@@ -218,7 +218,8 @@ namespace plugins
 
         /// <summary>
         /// Same send as BeltaroEnviarLoteRps, but with the root element renamed for the synchronous
-        /// message. The reply is only logged, and resposta is never assigned here.
+        /// message. The city's reply, accepted or refused, goes back converted to the national
+        /// layout.
         /// </summary>
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
@@ -266,7 +267,15 @@ namespace plugins
             // The call goes to RecepcionarLoteRps even though the root was renamed.
             var respostainterna = wss.RecepcionarLoteRps(enviointerno);
             Log.WriteLine("RESPOSTA\r\n" + respostainterna);
-            
+
+            s = new System.IO.MemoryStream(512000);
+            bytes = System.Text.Encoding.UTF8.GetBytes(respostainterna);
+            s.Write(bytes, 0, bytes.Length);
+            s.Seek(0, System.IO.SeekOrigin.Begin);
+            var respostaNova = (nfse_tiplan_rio.EnviarLoteRpsResposta)new System.Xml.Serialization.XmlSerializer(typeof(nfse_tiplan_rio.EnviarLoteRpsResposta)).Deserialize(s);
+            s = new System.IO.MemoryStream(512000);
+            new System.Xml.Serialization.XmlSerializer(typeof(nfsetipos.EnviarLoteRpsResposta)).Serialize(s, ConverteEnviarLoteRpsResposta(respostaNova));
+            resposta = System.Text.Encoding.UTF8.GetString(((System.IO.MemoryStream)s).ToArray());
         }
 
         /// <summary>
@@ -1362,11 +1371,12 @@ namespace plugins
         }
 
         /// <summary>
-        /// Overwrites any earlier file with the same key. The folder must already exist, or
-        /// StreamWriter throws.
+        /// Overwrites any earlier file with the same key. The lotes folder is created when it does
+        /// not exist yet.
         /// </summary>
         private void GravaRetornoConsultarLote(string resposta, string chave)
         {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetFullPath("lotes"));
             System.IO.StreamWriter s = new System.IO.StreamWriter(CaminhoArquivoLote(chave));
             s.WriteLine(resposta);
             s.Close();
