@@ -1160,9 +1160,9 @@ namespace plugins
                 nfseDest.ValoresNfse.BaseCalculoSpecified = false;
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
-                // Each tax is subtracted only when its Specified flag is false. Specified taxes
-                // count as 0 here, the opposite of the send-side net calculation.
-                nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrig.Servico.Valores.ValorServicos - ((nfseOrig.Servico.Valores.ValorPisSpecified ? 0 : nfseOrig.Servico.Valores.ValorPis) + ((nfseOrig.Servico.Valores.ValorCofinsSpecified ? 0 : nfseOrig.Servico.Valores.ValorCofins) + ((nfseOrig.Servico.Valores.ValorInssSpecified ? 0 : nfseOrig.Servico.Valores.ValorInss) + ((nfseOrig.Servico.Valores.ValorIrSpecified ? 0 : nfseOrig.Servico.Valores.ValorIr) + (nfseOrig.Servico.Valores.ValorCsllSpecified ? 0 : nfseOrig.Servico.Valores.ValorCsll)))));
+                // Each tax is subtracted only when its Specified flag is true, as in the send-side
+                // net calculation. Unspecified taxes count as 0.
+                nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrig.Servico.Valores.ValorServicos - ((nfseOrig.Servico.Valores.ValorPisSpecified ? nfseOrig.Servico.Valores.ValorPis : 0) + ((nfseOrig.Servico.Valores.ValorCofinsSpecified ? nfseOrig.Servico.Valores.ValorCofins : 0) + ((nfseOrig.Servico.Valores.ValorInssSpecified ? nfseOrig.Servico.Valores.ValorInss : 0) + ((nfseOrig.Servico.Valores.ValorIrSpecified ? nfseOrig.Servico.Valores.ValorIr : 0) + (nfseOrig.Servico.Valores.ValorCsllSpecified ? nfseOrig.Servico.Valores.ValorCsll : 0)))));
             }
 
             nfseDest.ValorCreditoSpecified = false;

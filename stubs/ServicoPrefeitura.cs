@@ -95,6 +95,14 @@ namespace prefeitura_rio
             {
                 case "RecepcionarLoteRps":
                     return RecepcionarLoteRps(doc);
+                case "ConsultarLoteRps":
+                    return ConsultarLoteRps(Le<nfse_tiplan_rio.ConsultarLoteRpsEnvio>(doc));
+                case "ConsultarNfsePorRps":
+                    return ConsultarNfsePorRps(Le<nfse_tiplan_rio.ConsultarNfseRpsEnvio>(doc));
+                case "ConsultarNfse":
+                    return ConsultarNfse(Le<nfse_tiplan_rio.ConsultarNfseEnvio>(doc));
+                case "CancelarNfse":
+                    return CancelarNfse(doc);
                 default:
                     throw new System.InvalidOperationException("Operação desconhecida: " + operacao);
             }
@@ -120,7 +128,7 @@ namespace prefeitura_rio
             var resposta = new nfse_tiplan_rio.EnviarLoteRpsResposta();
             if (erros.Count > 0)
             {
-                resposta.Items = new object[] { new nfse_tiplan_rio.ListaMensagemRetorno { MensagemRetorno = erros.ToArray() } };
+                resposta.Items = new object[] { Lista(erros.ToArray()) };
                 resposta.ItemsElementName = new[] { nfse_tiplan_rio.ItemsChoiceType3.ListaMensagemRetorno };
                 return Escreve(resposta);
             }
@@ -130,6 +138,70 @@ namespace prefeitura_rio
                 Notas.Add(new NotaEmitida { Protocolo = protocolo, InfNfse = Emite(rps.InfRps) });
             resposta.Items = new object[] { envio.LoteRps.NumeroLote, System.DateTime.Now, protocolo };
             resposta.ItemsElementName = new[] { nfse_tiplan_rio.ItemsChoiceType3.NumeroLote, nfse_tiplan_rio.ItemsChoiceType3.DataRecebimento, nfse_tiplan_rio.ItemsChoiceType3.Protocolo };
+            return Escreve(resposta);
+        }
+
+        private string ConsultarLoteRps(nfse_tiplan_rio.ConsultarLoteRpsEnvio envio)
+        {
+            var doLote = Notas.FindAll(n => n.Protocolo == envio.Protocolo && Cnpj(n) == envio.Prestador.Cnpj);
+            var resposta = new nfse_tiplan_rio.ConsultarLoteRpsResposta();
+            if (doLote.Count == 0)
+                resposta.Item = Lista(Mensagem("E86", "Não há lote com o protocolo " + envio.Protocolo + " para o prestador", "Confira o protocolo recebido no envio"));
+            else
+                resposta.Item = new nfse_tiplan_rio.ConsultarLoteRpsRespostaListaNfse { CompNfse = doLote.ConvertAll(Comp).ToArray() };
+            return Escreve(resposta);
+        }
+
+        private string ConsultarNfsePorRps(nfse_tiplan_rio.ConsultarNfseRpsEnvio envio)
+        {
+            var nota = NotaDoRps(envio.Prestador.Cnpj, envio.IdentificacaoRps);
+            var resposta = new nfse_tiplan_rio.ConsultarNfseRpsResposta();
+            if (nota == null)
+                resposta.Item = Lista(Mensagem("E92", "Não há nota para o RPS " + envio.IdentificacaoRps.Serie + "/" + envio.IdentificacaoRps.Numero, "Confira a identificação do RPS"));
+            else
+                resposta.Item = Comp(nota);
+            return Escreve(resposta);
+        }
+
+        /// <summary>Sem nota, a resposta não tem nenhum elemento Numero.</summary>
+        private string ConsultarNfse(nfse_tiplan_rio.ConsultarNfseEnvio envio)
+        {
+            var nota = NotaDoNumero(envio.Prestador.Cnpj, envio.NumeroNfse);
+            var resposta = new nfse_tiplan_rio.ConsultarNfseResposta();
+            if (nota == null)
+                resposta.Item = Lista(Mensagem("E78", "Nota " + envio.NumeroNfse + " não encontrada", "Confira o número da nota"));
+            else
+                resposta.Item = new nfse_tiplan_rio.ConsultarNfseRespostaListaNfse { CompNfse = new[] { Comp(nota) } };
+            return Escreve(resposta);
+        }
+
+        /// <summary>
+        /// O pedido deve estar assinado; a confirmação devolve o Pedido recebido.
+        /// </summary>
+        private string CancelarNfse(System.Xml.XmlDocument doc)
+        {
+            var envio = Le<nfse_tiplan_rio.CancelarNfseEnvio>(doc);
+            var erros = new System.Collections.Generic.List<nfse_tiplan_rio.tcMensagemRetorno>();
+            ConfereAssinatura((System.Xml.XmlElement)doc.GetElementsByTagName("InfPedidoCancelamento", NS_NFSE)[0], erros);
+            var identificacao = envio.Pedido.InfPedidoCancelamento.IdentificacaoNfse;
+            var nota = NotaDoNumero(identificacao.Cnpj, identificacao.Numero);
+            if (nota == null)
+                erros.Add(Mensagem("E79", "Nota " + identificacao.Numero + " não encontrada", "Confira o número da nota"));
+            else if (nota.Cancelada)
+                erros.Add(Mensagem("E80", "Nota " + identificacao.Numero + " já está cancelada", "Nenhuma"));
+
+            var resposta = new nfse_tiplan_rio.CancelarNfseResposta();
+            if (erros.Count > 0)
+            {
+                resposta.Item = Lista(erros.ToArray());
+                return Escreve(resposta);
+            }
+
+            nota.Cancelada = true;
+            resposta.Item = new nfse_tiplan_rio.tcCancelamentoNfse
+            {
+                Confirmacao = new nfse_tiplan_rio.tcConfirmacaoCancelamento { Id = "Cancelamento_" + nota.InfNfse.Numero, Pedido = envio.Pedido, DataHoraCancelamento = System.DateTime.Now },
+            };
             return Escreve(resposta);
         }
 
@@ -158,8 +230,23 @@ namespace prefeitura_rio
 
         private NotaEmitida NotaDoRps(string cnpj, nfse_tiplan_rio.tcIdentificacaoRps rps)
         {
-            return Notas.Find(n => n.InfNfse.PrestadorServico.IdentificacaoPrestador.Cnpj == cnpj && n.InfNfse.IdentificacaoRps.Numero == rps.Numero
+            return Notas.Find(n => Cnpj(n) == cnpj && n.InfNfse.IdentificacaoRps.Numero == rps.Numero
                 && n.InfNfse.IdentificacaoRps.Serie == rps.Serie && n.InfNfse.IdentificacaoRps.Tipo == rps.Tipo);
+        }
+
+        private NotaEmitida NotaDoNumero(string cnpj, string numero)
+        {
+            return Notas.Find(n => Cnpj(n) == cnpj && n.InfNfse.Numero == numero);
+        }
+
+        private static string Cnpj(NotaEmitida nota)
+        {
+            return nota.InfNfse.PrestadorServico.IdentificacaoPrestador.Cnpj;
+        }
+
+        private static nfse_tiplan_rio.tcCompNfse Comp(NotaEmitida nota)
+        {
+            return new nfse_tiplan_rio.tcCompNfse { Nfse = new nfse_tiplan_rio.tcNfse { InfNfse = nota.InfNfse } };
         }
 
         /// <summary>
@@ -188,6 +275,11 @@ namespace prefeitura_rio
             }
             if (!valida)
                 erros.Add(Mensagem("E01", assinado.LocalName + " " + id + " sem assinatura válida", "Assine o elemento com o certificado do prestador"));
+        }
+
+        private static nfse_tiplan_rio.ListaMensagemRetorno Lista(params nfse_tiplan_rio.tcMensagemRetorno[] mensagens)
+        {
+            return new nfse_tiplan_rio.ListaMensagemRetorno { MensagemRetorno = mensagens };
         }
 
         private static nfse_tiplan_rio.tcMensagemRetorno Mensagem(string codigo, string mensagem, string correcao)

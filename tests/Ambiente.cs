@@ -17,6 +17,7 @@ namespace plugin_tiplan_rio.tests
     {
         public static readonly XNamespace Nacional = "http://www.abrasf.org.br/nfse.xsd";
         public const string Cnpj = "11222333000181";
+        public const string Prestador = "<Prestador><CpfCnpj><Cnpj>" + Cnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>1234567</InscricaoMunicipal></Prestador>";
         public readonly prefeitura_rio.ServicoPrefeitura Prefeitura;
         public readonly string Url;
         public readonly X509Certificate2 Certificado;
@@ -65,7 +66,7 @@ namespace plugin_tiplan_rio.tests
                     + "<ValorIss>50.00</ValorIss><Aliquota>5</Aliquota>" + (outro ? "<DescontoIncondicionado>20.00</DescontoIncondicionado>" : "")
                     + "</Valores><IssRetido>" + (outro ? 1 : 2) + "</IssRetido><ItemListaServico>0107</ItemListaServico><Discriminacao>Suporte " + n + "</Discriminacao>"
                     + "<CodigoMunicipio>" + (outro ? 3550308 : 3304557) + "</CodigoMunicipio><ExigibilidadeISS>" + (outro ? 1 : 3) + "</ExigibilidadeISS></Servico>"
-                    + "<Prestador><CpfCnpj><Cnpj>" + Cnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>1234567</InscricaoMunicipal></Prestador>"
+                    + Prestador
                     + "<Tomador><IdentificacaoTomador><CpfCnpj><Cpf>5290736000" + n + "</Cpf></CpfCnpj></IdentificacaoTomador><RazaoSocial>Tomador " + n + "</RazaoSocial>"
                     + "<Endereco><Endereco>Rua A</Endereco><CodigoMunicipio>3304557</CodigoMunicipio><Uf>RJ</Uf><Cep>20040002</Cep></Endereco></Tomador>"
                     + "<OptanteSimplesNacional>2</OptanteSimplesNacional><IncentivoFiscal>2</IncentivoFiscal></InfDeclaracaoPrestacaoServico></Rps>";
@@ -89,9 +90,8 @@ namespace plugin_tiplan_rio.tests
         {
             IPluginSolucao plugin = new plugins.plugin_tiplan_rio();
             string resposta = null;
-            plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>("<BeltaroConsultarLoteRpsEnvio xmlns=\"" + Nacional + "\"><ConsultarLoteRpsEnvio><Prestador><CpfCnpj><Cnpj>"
-                + Cnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>1234567</InscricaoMunicipal></Prestador><Protocolo>" + protocolo + "</Protocolo></ConsultarLoteRpsEnvio></BeltaroConsultarLoteRpsEnvio>"),
-                Url, Certificado, ref resposta);
+            plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>("<BeltaroConsultarLoteRpsEnvio xmlns=\"" + Nacional + "\"><ConsultarLoteRpsEnvio>" + Prestador
+                + "<Protocolo>" + protocolo + "</Protocolo></ConsultarLoteRpsEnvio></BeltaroConsultarLoteRpsEnvio>"), Url, Certificado, ref resposta);
             return resposta;
         }
     }
