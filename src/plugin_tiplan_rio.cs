@@ -268,11 +268,7 @@ namespace plugins
             var respostainterna = wss.RecepcionarLoteRps(enviointerno);
             Log.WriteLine("RESPOSTA\r\n" + respostainterna);
 
-            s = new System.IO.MemoryStream(512000);
-            bytes = System.Text.Encoding.UTF8.GetBytes(respostainterna);
-            s.Write(bytes, 0, bytes.Length);
-            s.Seek(0, System.IO.SeekOrigin.Begin);
-            var respostaNova = (nfse_tiplan_rio.EnviarLoteRpsResposta)new System.Xml.Serialization.XmlSerializer(typeof(nfse_tiplan_rio.EnviarLoteRpsResposta)).Deserialize(s);
+            var respostaNova = (nfse_tiplan_rio.EnviarLoteRpsResposta)new System.Xml.Serialization.XmlSerializer(typeof(nfse_tiplan_rio.EnviarLoteRpsResposta)).Deserialize(new System.IO.StringReader(respostainterna));
             s = new System.IO.MemoryStream(512000);
             new System.Xml.Serialization.XmlSerializer(typeof(nfsetipos.EnviarLoteRpsResposta)).Serialize(s, ConverteEnviarLoteRpsResposta(respostaNova));
             resposta = System.Text.Encoding.UTF8.GetString(((System.IO.MemoryStream)s).ToArray());
