@@ -54,6 +54,8 @@ namespace plugin_tiplan_rio.tests
         [Fact]
         public void LoteRecusadoTemProtocoloLocalEMensagensGuardadas()
         {
+            if (System.IO.Directory.Exists("lotes"))
+                System.IO.Directory.Delete("lotes", true);
             ambiente.Envia(Ambiente.Lote("B"));
             var emitidas = ambiente.Prefeitura.Notas.Count;
 
