@@ -29,8 +29,8 @@ namespace plugins
         private string gsXmlPrefeitura = "";
         /// <summary>
         /// Invoice number taken from the last converted invoice or cancellation. When it is empty,
-        /// the city XML is not stored. It persists between calls on the same instance, so a later
-        /// call can store its reply under an earlier number.
+        /// the city XML is not stored. The batch and RPS queries clear it before converting their
+        /// reply, so a reply without an invoice is not stored under an earlier number.
         /// </summary>
         private string gsNumeroNota = "";
 
@@ -173,9 +173,9 @@ namespace plugins
                                 Mensagem = item.InnerText;
                         }
 
-                        // Codigo and Mensagem are placed in the XML without escaping. A '<' or '&'
-                        // in the city's text would break the stored reply.
-                        Erros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + Mensagem + "</Mensagem><Correcao>Verificar erro retornado da Prefeitura</Correcao></MensagemRetorno>";
+                        // Codigo and Mensagem are escaped, so a '<' or '&' in the city's text keeps
+                        // the stored reply well formed.
+                        Erros += "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(Codigo) + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(Mensagem) + "</Mensagem><Correcao>Verificar erro retornado da Prefeitura</Correcao></MensagemRetorno>";
                     }
                 }
 
@@ -328,6 +328,7 @@ namespace plugins
                 var respostaNova = (nfse_tiplan_rio.ConsultarLoteRpsResposta)xmlNovoResposta.Deserialize(s);
                 // ConverteConsultarLoteRpsResposta sets gsNumeroNota through ConverteNfse when the
                 // reply holds an invoice.
+                gsNumeroNota = "";
                 var respostaABRASF = ConverteConsultarLoteRpsResposta(respostaNova);
                 s = new System.IO.MemoryStream(512000);
                 xmlNovo = new System.Xml.Serialization.XmlSerializer(typeof(nfsetipos.ConsultarLoteRpsResposta));
@@ -337,7 +338,7 @@ namespace plugins
                 s.Read(bytes, 0, (int)s.Length);
                 resposta = System.Text.Encoding.UTF8.GetString(bytes);
 
-                // Skipped when the reply held only messages and no earlier call has set a number.
+                // Skipped when the reply held only messages.
                 if ((gsNumeroNota ?? "") != "")
                 {
                     GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
@@ -393,6 +394,7 @@ namespace plugins
             s.Seek(0, System.IO.SeekOrigin.Begin);
             var xmlNovoResposta = new System.Xml.Serialization.XmlSerializer(typeof(nfse_tiplan_rio.ConsultarNfseRpsResposta));
             var respostaNova = (nfse_tiplan_rio.ConsultarNfseRpsResposta)xmlNovoResposta.Deserialize(s);
+            gsNumeroNota = "";
             var respostaABRASF = ConverteConsultarNfseRpsResposta(respostaNova);
             s = new System.IO.MemoryStream(512000);
             xmlNovo = new System.Xml.Serialization.XmlSerializer(typeof(nfsetipos.ConsultarNfseRpsResposta));
