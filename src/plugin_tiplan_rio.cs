@@ -446,13 +446,13 @@ namespace plugins
             Log.WriteLine("RESPOSTA\r\n" + respostainterna);
             gsXmlPrefeitura = respostainterna;
 
-            System.Xml.XmlDocument doc2 = new System.Xml.XmlDocument();
-            doc2.LoadXml(respostainterna);
+            System.Xml.XmlDocument docResposta = new System.Xml.XmlDocument();
+            docResposta.LoadXml(respostainterna);
 
             // Any element named Numero, in the default namespace lookup, counts as a found
             // invoice. Without one, a fixed E999 reply is built and the city's own messages are
             // discarded.
-            System.Xml.XmlNodeList list = doc2.GetElementsByTagName("Numero");
+            System.Xml.XmlNodeList list = docResposta.GetElementsByTagName("Numero");
             if (list is object && list.Count > 0)
             {
                 //TRATRA RESPOSTA
@@ -663,18 +663,18 @@ namespace plugins
                 newEnvio.LoteRps.ListaRps[i] = new nfse_tiplan_rio.tcRps();
                 newEnvio.LoteRps.ListaRps[i].InfRps = new nfse_tiplan_rio.tcInfRps();
                 var target = newEnvio.LoteRps.ListaRps[i].InfRps;
-                var orig2 = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
-                var orig3 = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
+                var RpsOrig = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
+                var DeclaracaoOrig = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
                 target.Servico = new nfse_tiplan_rio.tcDadosServico();
                 var ServicoNovo = target.Servico;
-                var Servicoantigo = orig3.Servico;
+                var Servicoantigo = DeclaracaoOrig.Servico;
                 // Cada Rps
-                target.Id = "Rps_" + orig2.Id;
+                target.Id = "Rps_" + RpsOrig.Id;
                 target.IdentificacaoRps = new nfse_tiplan_rio.tcIdentificacaoRps();
-                target.IdentificacaoRps.Numero = orig2.IdentificacaoRps.Numero;
-                target.IdentificacaoRps.Serie = orig2.IdentificacaoRps.Serie;
-                target.IdentificacaoRps.Tipo = orig2.IdentificacaoRps.Tipo;
-                target.DataEmissao = orig2.DataEmissao;
+                target.IdentificacaoRps.Numero = RpsOrig.IdentificacaoRps.Numero;
+                target.IdentificacaoRps.Serie = RpsOrig.IdentificacaoRps.Serie;
+                target.IdentificacaoRps.Tipo = RpsOrig.IdentificacaoRps.Tipo;
+                target.DataEmissao = RpsOrig.DataEmissao;
                 // National exigibility code to city nature of operation: 1,4→1; 2,3→3; 5→4; 6→5;
                 // 7→6. Any other code leaves NaturezaOperacao at its default.
                 switch (Servicoantigo.ExigibilidadeISS)
@@ -712,7 +712,7 @@ namespace plugins
 
 
                 var codMunPrestador = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
-                var codMunTomador = orig3.Servico.CodigoMunicipio;
+                var codMunTomador = DeclaracaoOrig.Servico.CodigoMunicipio;
                 // Out-of-town service overrides the exigibility mapping with nature 2. For
                 // example, an exempt service (3) done in another city is sent as 2.
                 if (codMunTomador != codMunPrestador)
@@ -721,17 +721,17 @@ namespace plugins
                     target.NaturezaOperacao = 2;
                 }
 
-                target.RegimeEspecialTributacaoSpecified = orig3.RegimeEspecialTributacaoSpecified;
-                target.RegimeEspecialTributacao = orig3.RegimeEspecialTributacao;
-                target.OptanteSimplesNacional = orig3.OptanteSimplesNacional;
-                target.IncentivadorCultural = orig3.IncentivoFiscal;
-                target.Status = orig2.Status;
-                if (orig2.RpsSubstituido is object)
+                target.RegimeEspecialTributacaoSpecified = DeclaracaoOrig.RegimeEspecialTributacaoSpecified;
+                target.RegimeEspecialTributacao = DeclaracaoOrig.RegimeEspecialTributacao;
+                target.OptanteSimplesNacional = DeclaracaoOrig.OptanteSimplesNacional;
+                target.IncentivadorCultural = DeclaracaoOrig.IncentivoFiscal;
+                target.Status = RpsOrig.Status;
+                if (RpsOrig.RpsSubstituido is object)
                 {
                     target.RpsSubstituido = new nfse_tiplan_rio.tcIdentificacaoRps();
-                    target.RpsSubstituido.Numero = orig2.RpsSubstituido.Numero;
-                    target.RpsSubstituido.Serie = orig2.RpsSubstituido.Serie;
-                    target.RpsSubstituido.Tipo = orig2.RpsSubstituido.Tipo;
+                    target.RpsSubstituido.Numero = RpsOrig.RpsSubstituido.Numero;
+                    target.RpsSubstituido.Serie = RpsOrig.RpsSubstituido.Serie;
+                    target.RpsSubstituido.Tipo = RpsOrig.RpsSubstituido.Tipo;
                 }
                 // SERVICO
 
@@ -823,14 +823,14 @@ namespace plugins
                 ServicoNovo.CodigoMunicipio = Servicoantigo.CodigoMunicipio;
                 // FIM SERVICO
                 target.Prestador = new nfse_tiplan_rio.tcIdentificacaoPrestador();
-                target.Prestador.Cnpj = orig3.Prestador.CpfCnpj.Item;
-                target.Prestador.InscricaoMunicipal = orig3.Prestador.InscricaoMunicipal;
+                target.Prestador.Cnpj = DeclaracaoOrig.Prestador.CpfCnpj.Item;
+                target.Prestador.InscricaoMunicipal = DeclaracaoOrig.Prestador.InscricaoMunicipal;
                 // An empty Tomador element is always created, even when the source has no taker.
                 target.Tomador = new nfse_tiplan_rio.tcDadosTomador();
-                if (orig3.Tomador is object)
+                if (DeclaracaoOrig.Tomador is object)
                 {
                     var TomadorNovo = target.Tomador;
-                    var TomadorOrig = orig3.Tomador;
+                    var TomadorOrig = DeclaracaoOrig.Tomador;
                     if (TomadorOrig.IdentificacaoTomador is object)
                     {
                         TomadorNovo.IdentificacaoTomador = new nfse_tiplan_rio.tcIdentificacaoTomador();
@@ -1220,20 +1220,20 @@ namespace plugins
             if (ServicoOrig.Valores is object)
             {
                 declaracaoDest.Servico.Valores = new nfsetipos.tcValoresDeclaracaoServico();
-                var vss = ServicoOrig.Valores;
-                var dss = ServicoDest.Valores;
-                dss.ValorServicos = vss.ValorServicos;
-                dss.ValorDeducoesSpecified = false;
-                dss.ValorPisSpecified = false;
-                dss.ValorCofinsSpecified = false;
-                dss.ValorInssSpecified = false;
-                dss.ValorIrSpecified = false;
-                dss.ValorCsllSpecified = false;
-                dss.OutrasRetencoesSpecified = false;
-                dss.ValorIssSpecified = false;
-                dss.AliquotaSpecified = false;
-                dss.DescontoIncondicionadoSpecified = false;
-                dss.DescontoCondicionadoSpecified = false;
+                var ValoresOrig = ServicoOrig.Valores;
+                var ValoresDest = ServicoDest.Valores;
+                ValoresDest.ValorServicos = ValoresOrig.ValorServicos;
+                ValoresDest.ValorDeducoesSpecified = false;
+                ValoresDest.ValorPisSpecified = false;
+                ValoresDest.ValorCofinsSpecified = false;
+                ValoresDest.ValorInssSpecified = false;
+                ValoresDest.ValorIrSpecified = false;
+                ValoresDest.ValorCsllSpecified = false;
+                ValoresDest.OutrasRetencoesSpecified = false;
+                ValoresDest.ValorIssSpecified = false;
+                ValoresDest.AliquotaSpecified = false;
+                ValoresDest.DescontoIncondicionadoSpecified = false;
+                ValoresDest.DescontoCondicionadoSpecified = false;
                 declaracaoDest.Servico.IssRetido = nfseOrig.Servico.Valores.IssRetido;
             }
 
