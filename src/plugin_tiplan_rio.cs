@@ -149,34 +149,26 @@ namespace plugins
             System.Xml.XmlNodeList list = doc.GetElementsByTagName("MensagemRetorno", "*");
             if (list is object && list.Count > 0)
             {
-                var valor = list[0].FirstChild.Value;
-                // Same query as list above. Both hold the same nodes.
-                System.Xml.XmlNodeList listerro = doc.GetElementsByTagName("MensagemRetorno", "*");
-                Log.WriteLine("MensagemRetorno:" + listerro.Count + "|" + listerro[0].InnerText);
-                if (listerro is object && listerro.Count > 0)
+                Log.WriteLine("MensagemRetorno:" + list.Count + "|" + list[0].InnerText);
+                for (int i = 0; i < list.Count; i++)
                 {
-                    for (int i = 0, loopTo = listerro.Count - 1; i <= loopTo; i++)
+                    var node = list[i];
+                    Log.WriteLine("erro:" + node.InnerText);
+                    string Codigo = "";
+                    string Mensagem = "";
+                    // Only the Codigo and Mensagem children are kept. Correcao is replaced by
+                    // a fixed hint.
+                    foreach (System.Xml.XmlNode item in node.ChildNodes)
                     {
-                        var node = listerro[i];
-                        Log.WriteLine("erro:" + node.InnerText);
-                        string Codigo = "";
-                        string Mensagem = "";
-                        // Only the Codigo and Mensagem children are kept. Correcao is replaced by
-                        // a fixed hint.
-                        var enumerator = node.ChildNodes.GetEnumerator();
-                        while (enumerator.MoveNext())
-                        {
-                            var item = (System.Xml.XmlNode)enumerator.Current;
-                            if (item.LocalName.Equals("Codigo"))
-                                Codigo = item.InnerText;
-                            else if (item.LocalName.Equals("Mensagem"))
-                                Mensagem = item.InnerText;
-                        }
-
-                        // Codigo and Mensagem are escaped, so a '<' or '&' in the city's text keeps
-                        // the stored reply well formed.
-                        Erros += "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(Codigo) + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(Mensagem) + "</Mensagem><Correcao>Verificar erro retornado da Prefeitura</Correcao></MensagemRetorno>";
+                        if (item.LocalName.Equals("Codigo"))
+                            Codigo = item.InnerText;
+                        else if (item.LocalName.Equals("Mensagem"))
+                            Mensagem = item.InnerText;
                     }
+
+                    // Codigo and Mensagem are escaped, so a '<' or '&' in the city's text keeps
+                    // the stored reply well formed.
+                    Erros += "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(Codigo) + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(Mensagem) + "</Mensagem><Correcao>Verificar erro retornado da Prefeitura</Correcao></MensagemRetorno>";
                 }
 
                 // "Serie.Numero" of the first RPS serves as the protocol. Its dot is what later
@@ -658,7 +650,7 @@ namespace plugins
             // at least that many items, or indexing throws.
             newEnvio.LoteRps.ListaRps = new nfse_tiplan_rio.tcRps[newEnvio.LoteRps.QuantidadeRps];
 
-            for (int i = 0, loopTo = newEnvio.LoteRps.QuantidadeRps - 1; i <= loopTo; i++)
+            for (int i = 0; i < newEnvio.LoteRps.QuantidadeRps; i++)
             {
                 newEnvio.LoteRps.ListaRps[i] = new nfse_tiplan_rio.tcRps();
                 newEnvio.LoteRps.ListaRps[i].InfRps = new nfse_tiplan_rio.tcInfRps();
@@ -895,7 +887,7 @@ namespace plugins
             target.Items = new object[orig.Items.Length];
             target.ItemsElementName = new nfsetipos.ItemsChoiceType3[orig.Items.Length];
 
-            for (int i = 0, loopTo = orig.Items.Length - 1; i <= loopTo; i++)
+            for (int i = 0; i < orig.Items.Length; i++)
             {
                 if (orig.ItemsElementName[i] == nfse_tiplan_rio.ItemsChoiceType3.NumeroLote)
                 {
@@ -1126,7 +1118,7 @@ namespace plugins
             if (orig.MensagemRetorno is null || orig.MensagemRetorno.Length == 0)
                 return;
             dest.MensagemRetorno = new nfsetipos.tcMensagemRetorno[orig.MensagemRetorno.Length];
-            for (int i = 0, loopTo = orig.MensagemRetorno.Length - 1; i <= loopTo; i++)
+            for (int i = 0; i < orig.MensagemRetorno.Length; i++)
             {
                 dest.MensagemRetorno[i] = new nfsetipos.tcMensagemRetorno();
                 dest.MensagemRetorno[i].Codigo = orig.MensagemRetorno[i].Codigo;
