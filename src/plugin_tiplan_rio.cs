@@ -331,7 +331,7 @@ namespace plugins
                 resposta = System.Text.Encoding.UTF8.GetString(bytes);
 
                 // Skipped when the reply held only messages.
-                if ((gsNumeroNota ?? "") != "")
+                if (!string.IsNullOrEmpty(gsNumeroNota))
                 {
                     GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
                 }
@@ -398,7 +398,7 @@ namespace plugins
             // This logs the city's reply, not the converted text in resposta.
             Log.WriteLine("RESPOSTA convertida\r\n" + respostainterna);
 
-            if ((gsNumeroNota ?? "") != "")
+            if (!string.IsNullOrEmpty(gsNumeroNota))
             {
                 GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
             }
@@ -464,7 +464,7 @@ namespace plugins
                 resposta = System.Text.Encoding.UTF8.GetString(bytes);
                 Log.WriteLine("RESPOSTA convertida\r\n" + respostainterna);
 
-                if ((gsNumeroNota ?? "") != "")
+                if (!string.IsNullOrEmpty(gsNumeroNota))
                 {
                     GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
                 }
@@ -581,7 +581,7 @@ namespace plugins
 
                 //Sobe resposta modificada manualmente
                 Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
-                if ((gsNumeroNota ?? "") != "")
+                if (!string.IsNullOrEmpty(gsNumeroNota))
                 {
                     GravaXmlPrefeitura.GravaXmlPrefeituraCancelamento(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
                 }
@@ -1099,8 +1099,7 @@ namespace plugins
             if (orig.Item.GetType() == typeof(nfse_tiplan_rio.tcCancelamentoNfse))
             {
                 erros = false;
-                nfsetipos.tcCancelamentoNfse[] cancNfse;
-                cancNfse = new nfsetipos.tcCancelamentoNfse[1];
+                nfsetipos.tcCancelamentoNfse[] cancNfse = new nfsetipos.tcCancelamentoNfse[1];
                 cancNfse[0] = new nfsetipos.tcCancelamentoNfse();
                 cancNfse[0].versao = "2.00";
                 target.Item = cancNfse;
